@@ -7,21 +7,18 @@ using System.Windows;
 using Obrotro.MetaInstaller.Analytics.Session;
 using Obrotro.MetaInstaller.DataModels;
 using Obrotro.MetaInstaller.Exceptions;
-using Obrotro.MetaInstaller.LockBox;
 using Obrotro.MetaInstaller.OS;
 using Obrotro.MetaInstaller.UI;
 using Obrotro.MetaInstaller.UI.DataModels;
-using Obrotro.MetaInstaller.UI.Pages.Common.Interfaces;
 using Obrotro.MetaInstaller.UI.Pages.Common.ViewModels;
 using Obrotro.MetaInstaller.UI.Pages.Common.Views;
-using Obrotro.MetaInstaller.UI.Pages.Vda.Interfaces;
 using Obrotro.MetaInstaller.UI.Pages.Vda.ViewModels;
 using Obrotro.MetaInstaller.Utilities;
 using Obrotro.MetaInstaller.Vda.Components;
 using Obrotro.MetaInstaller.Vda.ComponentGroups;
 using Obrotro.MetaInstaller.Vda.Enums;
 using Obrotro.MetaInstaller.WizardFramework;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Win32;
 
 namespace Obrotro.MetaInstaller.Vda
