@@ -396,6 +396,7 @@ namespace Obrotro.MetaInstaller.Vda
       OptionThrows.Add(VdaCommandArguments.Reconfigure, false);
       OptionThrows.Add(VdaCommandArguments.Optimize, false);
       OptionThrows.Add(VdaCommandArguments.DoNotEnableDesktopExperience, false);
+      OptionThrows.Add(VdaCommandArguments.BaseImage, false);
       OptionThrows.Add(VdaCommandArguments.MasterImage, false);
       OptionThrows.Add(VdaCommandArguments.MasterMcsImage, false);
       OptionThrows.Add(VdaCommandArguments.MasterPvsImage, false);
