@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
+using Obrotro.MetaInstaller.OS;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -52,10 +53,7 @@ namespace Obrotro.MetaInstaller.Tests
 
     protected static string Value(string key, string name)
     {
-      using (RegistryKey regKey = Registry.LocalMachine.OpenSubKey(key))
-      {
-        return regKey == null ? null : regKey.GetValue(name) as string;
-      }
+      return RegistryUtilities.GetRegValue(key, name) as string;
     }
 
     protected static void AddPlugin(string name)
