@@ -289,22 +289,24 @@ namespace Obrotro.MetaInstaller.Vda
       // That includes a missing agent key, where OpenSubKey returns null and the next call throws.
       try
       {
-        RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\Obrotro Virtual Desktop Agent",
-          RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-        // CreateSubKey leaves an existing subkey as it is, so running this again only overwrites
-        // the two values.
-        key.CreateSubKey("VerifyVdaMsiInstallationStatus",
-          RegistryKeyPermissionCheck.ReadWriteSubTree);
+        using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Obrotro\Obrotro Virtual Desktop Agent",
+          RegistryKeyPermissionCheck.ReadWriteSubTree))
+        {
+          // CreateSubKey leaves an existing subkey as it is, so running this again only overwrites
+          // the two values.
+          key.CreateSubKey("VerifyVdaMsiInstallationStatus",
+            RegistryKeyPermissionCheck.ReadWriteSubTree).Close();
+        }
 
         // The subkey is opened again by its full path so the values can be written with write
         // access.
-        RegistryKey msiInstallStatusValueKey = Registry.LocalMachine.OpenSubKey(
+        using (RegistryKey msiInstallStatusValueKey = Registry.LocalMachine.OpenSubKey(
           @"SOFTWARE\Obrotro\Obrotro Virtual Desktop Agent\VerifyVdaMsiInstallationStatus",
-          RegistryKeyPermissionCheck.ReadWriteSubTree);
-
-        msiInstallStatusValueKey.SetValue("TestName", exeName);
-        msiInstallStatusValueKey.SetValue("TestLocation", exeLocation);
+          RegistryKeyPermissionCheck.ReadWriteSubTree))
+        {
+          msiInstallStatusValueKey.SetValue("TestName", exeName);
+          msiInstallStatusValueKey.SetValue("TestLocation", exeLocation);
+        }
       }
       catch (Exception)
       {

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Obrotro.MetaInstaller.Analytics.Session;
 using Obrotro.MetaInstaller.DataModels;
@@ -13,6 +14,9 @@ namespace Obrotro.MetaInstaller.Tests
     {
       Directory.CreateDirectory(Controller.SessionFolder);
       Assert.Equal(0, Run("/QUIET", "/CONTROLLERS", "ddc1,ddc2", "/ENABLE_HDX_PORTS"));
+      // Mono writes a registry key to disk when its handle is closed.
+      Assert.True(File.Exists(Path.Combine(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH"),
+                                           @"LocalMachine/software/obrotro/obrotro virtual desktop agent/verifyvdamsiinstallationstatus/values.xml")));
 
       Assert.Equal("INSTALLDIR=\"" + InstallationEnvironment.UserPrefs.InstallDirectory + "\" CONTROLLERS=\"ddc1 ddc2\" ENABLE_HDX_PORTS=\"1\"",
                    Value(Uninstall + "IcaManagementWS", "CommandLine"));
