@@ -356,7 +356,7 @@ namespace Obrotro.MetaInstaller.Vda
       public const string WemAgentPort = "WEM_AGENT_PORT";
       public const string WemCachedDataSyncPort = "WEM_CACHED_DATA_SYNC_PORT";
       public const string WemAgentCacheLocation = "WEM_AGENT_CACHE_LOCATION";
-      public const string WemAddfireFallRules = "WEM_ADD_FIREWALL_RULES";
+      public const string WemAddFirewallRules = "WEM_ADD_FIREWALL_RULES";
       public const string WemCloudConnectors = "WEM_CLOUD_CONNECTORS";
       public const string RendezvousProxyConfig = "PROXYCONFIG";
     }
@@ -419,7 +419,7 @@ namespace Obrotro.MetaInstaller.Vda
       OptionThrows.Add(VdaCommandArguments.WemAgentPort, false);
       OptionThrows.Add(VdaCommandArguments.WemCachedDataSyncPort, false);
       OptionThrows.Add(VdaCommandArguments.WemAgentCacheLocation, false);
-      OptionThrows.Add(VdaCommandArguments.WemAddfireFallRules, false);
+      OptionThrows.Add(VdaCommandArguments.WemAddFirewallRules, false);
       OptionThrows.Add(VdaCommandArguments.WemCloudConnectors, false);
       OptionThrows.Add(VdaCommandArguments.RendezvousProxyConfig, true);
     }
@@ -728,8 +728,8 @@ namespace Obrotro.MetaInstaller.Vda
           Log.TraceErr(string.Format(CultureInfo.CurrentCulture, MetaInstaller.Properties.Resources.DeprecatedCLParameter, VdaCommandArguments.WemAgentCacheLocation));
           break;
 
-        case VdaCommandArguments.WemAddfireFallRules:
-          Log.TraceErr(string.Format(CultureInfo.CurrentCulture, MetaInstaller.Properties.Resources.DeprecatedCLParameter, VdaCommandArguments.WemAddfireFallRules));
+        case VdaCommandArguments.WemAddFirewallRules:
+          Log.TraceErr(string.Format(CultureInfo.CurrentCulture, MetaInstaller.Properties.Resources.DeprecatedCLParameter, VdaCommandArguments.WemAddFirewallRules));
           break;
 
         case VdaCommandArguments.WemCloudConnectors:
